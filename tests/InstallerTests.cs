@@ -36,9 +36,9 @@ namespace Cyteno.LastBoxStanding.Tests
 		{
 			const string strLock = "/tmp/lastboxstanding.lock";
 			File.Delete (strLock);
-			Process objService = ServiceTests.StartService (ServiceTests.MakeServiceFolder (null), strLock);
-			for (int i = 0; i < 100 && !File.Exists (strLock); i++)
-				System.Threading.Thread.Sleep (100);
+			string strFolder = ServiceTests.MakeServiceFolder (null);
+			Process objService = ServiceTests.StartService (strFolder, strLock);
+			ServiceTests.WaitForEntry (strFolder, "Missing configuration file.");
 
 			string strPath = Environment.GetEnvironmentVariable ("PATH");
 			Environment.SetEnvironmentVariable ("PATH",
@@ -51,6 +51,8 @@ namespace Cyteno.LastBoxStanding.Tests
 			}
 
 			Assert.True (objService.WaitForExit (10000));
+			// OnStop ran and mono-service removed its lock file.
+			Assert.False (File.Exists (strLock));
 		}
 	}
 }
