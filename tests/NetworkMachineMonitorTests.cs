@@ -1,3 +1,4 @@
+using System.IO;
 using Xunit;
 
 namespace Cyteno.LastBoxStanding.Tests
@@ -9,6 +10,20 @@ namespace Cyteno.LastBoxStanding.Tests
 		public void LocalhostAnswers ()
 		{
 			Assert.True (new NetworkMachineMonitor ().IsMachineRunning ("localhost"));
+		}
+
+		[Fact]
+		public void FullyQualifiedNameAnswers ()
+		{
+			// The name is given to this machine in /etc/hosts for the test's length.
+			string strHosts = File.ReadAllText ("/etc/hosts");
+			try {
+				File.AppendAllText ("/etc/hosts", "127.0.0.1 box.lastboxstanding.test\n");
+				Assert.True (new NetworkMachineMonitor ().IsMachineRunning ("box.lastboxstanding.test"));
+			}
+			finally {
+				File.WriteAllText ("/etc/hosts", strHosts);
+			}
 		}
 
 		[Fact]

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Cyteno.LastBoxStanding.Tests
@@ -107,6 +108,15 @@ namespace Cyteno.LastBoxStanding.Tests
 			string strEntry = Assert.Single (m_objWorker.Entries);
 			Assert.StartsWith ("Error: ", strEntry);
 			Assert.Contains ("Error text: broken", strEntry);
+		}
+
+		[Fact]
+		public void ActionWithMoreOutputThanThePipeHoldsFinishes ()
+		{
+			m_objWorker.Configuration.ActionWhenLastRemaining.Arguments = "-c \"head -c 200000 /dev/zero; echo run >> " + m_strMarker + "\"";
+
+			Assert.True (Task.Run (() => m_objWorker.Check (true, false, false, false)).Wait (20000));
+			Assert.Equal (1, ActionRuns ());
 		}
 
 		[Fact]

@@ -41,15 +41,16 @@ namespace Cyteno.LastBoxStanding
 		#region Component Designer generated code
 		/// <summary>
 		/// base.Install runs first so the service's registry key exists before its Description
-		/// value is written. Any exception, including one from a missing key, is only printed to
-		/// the console, so installation carries on without a description.
+		/// value is written. A failing base.Install fails the installation; an exception while
+		/// writing the description, e.g. from a missing key, is only printed to the console, so
+		/// installation carries on without a description.
 		/// </summary>
 		public override void Install(IDictionary stateServer)
 		{
+			base.Install(stateServer);
+
 			try
 			{
-				base.Install(stateServer);
-
 				using (RegistryKey key =  
 					Registry.LocalMachine.OpenSubKey(@"System\CurrentControlSet\Services\" + m_objServiceInstaller.ServiceName, true))
 				{

@@ -128,10 +128,10 @@ namespace Cyteno.LastBoxStanding
 
 			IPHostEntry remoteHost = null;
 			try {
-				// A name containing a dot is treated as an address and looked up in reverse,
-				// otherwise as a host name.
+				// A name containing a dot is an address or a fully qualified host name; Resolve
+				// takes either, and an address without a reverse record still resolves to itself.
 				if (machine.IndexOf ('.') != -1)
-					remoteHost = Dns.GetHostByAddress (machine);
+					remoteHost = Dns.Resolve (machine);
 				else
 					remoteHost = Dns.GetHostByName (machine);
 			}
@@ -215,8 +215,10 @@ namespace Cyteno.LastBoxStanding
 		
 					// PingSeqNo was already incremented when the packet was built, so the expected
 					// reply carries PingSeqNo - 1.
-					if ((PID != PacketIDInit) || (SeqNo != PingSeqNo - 1))
-						break;
+					// Another ICMP packet, such as a reply to another ping, is skipped until the
+					// timeout has passed.
+					if (((PID != PacketIDInit) || (SeqNo != PingSeqNo - 1)) && Environment.TickCount - CurrentTick <= _PingTimeout)
+						continue;
 					
 					if (nBytes == _SocketError)
 						break;

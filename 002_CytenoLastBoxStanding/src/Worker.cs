@@ -63,18 +63,20 @@ namespace Cyteno.LastBoxStanding
 				startInfo.RedirectStandardOutput = true;
 				startInfo.UseShellExecute = false;
 				
-				Process actionProcess = Process.Start (startInfo);
 				string szEventLogMessage = null;
+				using (Process actionProcess = Process.Start (startInfo))
 				using (System.IO.TextReader standardError = actionProcess.StandardError)
 				using (System.IO.TextReader standardOutput = actionProcess.StandardOutput) {	
-					// Waits before reading the pipes, so a command that fills its output buffer
-					// could block here.
+					// Both pipes are read while the command runs, so one that fills its output
+					// buffer cannot block.
+					System.Threading.Tasks.Task<string> objErrorOutput = standardError.ReadToEndAsync ();
+					System.Threading.Tasks.Task<string> objStdOutput = standardOutput.ReadToEndAsync ();
 					actionProcess.WaitForExit ();
 					// Output is logged only on a nonzero exit code or in verbose mode; otherwise
 					// the message stays null and nothing is written.
 					if (actionProcess.ExitCode != 0 || m_objConfiguration.Verbose) {
-						string szErrorOutput = standardError.ReadToEnd ();
-						string szStdOutput = standardOutput.ReadToEnd ();
+						string szErrorOutput = objErrorOutput.Result;
+						string szStdOutput = objStdOutput.Result;
 						
 						if (szErrorOutput.Length > 0)
 							szEventLogMessage = "Error text: " + szErrorOutput + Environment.NewLine;
