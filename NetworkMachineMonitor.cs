@@ -110,7 +110,7 @@ namespace Cyteno.LastBoxStanding
 			int Checksum = 0;
 			
 			for ( int i = 0; i<buffer.Length; ++i )
-				Checksum += Convert.ToInt32(buffer[i]);
+				Checksum += buffer[i];
 			
 			// Folds carries back into the low 16 bits twice, since the first fold can itself
 			// carry; e.g. 0x1FFFF becomes 0x10000, then 0x0001.
@@ -203,13 +203,13 @@ namespace Cyteno.LastBoxStanding
 					// A raw ICMP socket delivers the IP header too; with a 20-byte header, bytes
 					// 24-27 are the reply's identifier and sequence number, read low byte first to
 					// match how they were sent.
-					Int32 LoByte = (Int32) receiveBuffer[24];
-					Int32 HiByte = (Int32) receiveBuffer[25];
+					Int32 LoByte = receiveBuffer[24];
+					Int32 HiByte = receiveBuffer[25];
 					Int32 Data = HiByte * 256 + LoByte;
 					ushort PID = (ushort)Data;
 		
-					LoByte = (Int32)receiveBuffer[26];
-					HiByte = (Int32)receiveBuffer[27];
+					LoByte = receiveBuffer[26];
+					HiByte = receiveBuffer[27];
 					Data = HiByte * 256 + LoByte;
 					ushort SeqNo = (ushort) Data;
 		

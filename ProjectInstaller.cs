@@ -86,7 +86,7 @@ namespace Cyteno.LastBoxStanding
 			catch (Exception e)
 			{
 				System.Diagnostics.EventLog.WriteEntry("Application",
-					string.Format("Exception encountered while uninstalling the LastBoxStanding service:\n" + e.ToString(), new object[0]),
+					string.Format("Exception encountered while uninstalling the LastBoxStanding service:\n" + e.ToString()),
 					System.Diagnostics.EventLogEntryType.Error);
 			}
 			finally
