@@ -63,7 +63,7 @@ namespace Cyteno.LastBoxStanding
 		private int Serialize (IcmpPacket thePacket,
 		                       byte[] buffer,
 		                       int packetSize,
-		                       int pingData)
+		                       int pingBytes)
 		{
 			int CurrentIndex = 0;
 			
@@ -87,8 +87,8 @@ namespace Cyteno.LastBoxStanding
 			Array.Copy (B_SequenceNumber, 0, buffer, CurrentIndex, B_SequenceNumber.Length );
 			CurrentIndex += B_SequenceNumber.Length ;
 			
-			Array.Copy (thePacket.Data, 0, buffer, CurrentIndex, pingData );
-			CurrentIndex += pingData;
+			Array.Copy (thePacket.Data, 0, buffer, CurrentIndex, pingBytes );
+			CurrentIndex += pingBytes;
 
 			if (CurrentIndex != packetSize)
 				throw new InvalidOperationException ("Error serializing IcmpPacket");

@@ -39,11 +39,11 @@ namespace Cyteno.LastBoxStanding
 		{
 			// A missing tag or an empty attribute returns the default; a value that is not an
 			// integer makes int.Parse throw out of Create.
-			XmlElement Tag = parentTag.SelectSingleNode (tagName) as XmlElement;
-			if (Tag == null)
+			XmlElement tag = parentTag.SelectSingleNode (tagName) as XmlElement;
+			if (tag == null)
 				return defaultValue;
 
-			string szValue = Tag.GetAttribute (attributeName);
+			string szValue = tag.GetAttribute (attributeName);
 			if (szValue == null || szValue.Length == 0)
 				return defaultValue;
 			return int.Parse (szValue);
@@ -54,11 +54,11 @@ namespace Cyteno.LastBoxStanding
 		                          string attributeName,
 		                          bool defaultValue)
 		{
-			XmlElement Tag = parentTag.SelectSingleNode (tagName) as XmlElement;
-			if (Tag == null)
+			XmlElement tag = parentTag.SelectSingleNode (tagName) as XmlElement;
+			if (tag == null)
 				return defaultValue;
 			
-			string szValue = Tag.GetAttribute (attributeName);
+			string szValue = tag.GetAttribute (attributeName);
 			if (szValue == null || szValue.Length == 0)
 				return defaultValue;
 			// bool.Parse accepts only "true" or "false" ignoring case; any other text throws.
@@ -68,18 +68,18 @@ namespace Cyteno.LastBoxStanding
 		private ActionConfiguration ReadActionConfiguration (XmlElement parentTag,
 		                                                     string tagName)
 		{
-			XmlElement Tag = parentTag.SelectSingleNode (tagName) as XmlElement;
-			if (Tag == null)
+			XmlElement tag = parentTag.SelectSingleNode (tagName) as XmlElement;
+			if (tag == null)
 				return null;
 					
 			// The tag name becomes the action's Name, used in log messages.
 			ActionConfiguration result = new ActionConfiguration (tagName);
 					
-			string szExecute = Tag.GetAttribute (Attr.Execute);
+			string szExecute = tag.GetAttribute (Attr.Execute);
 			if (szExecute != null)
 				result.Executable = szExecute;
 				
-			string szArguments = Tag.GetAttribute (Attr.Arguments);
+			string szArguments = tag.GetAttribute (Attr.Arguments);
 			if (szArguments != null)	
 				result.Arguments = szArguments;
 
