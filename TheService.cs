@@ -70,7 +70,7 @@ namespace Cyteno.LastBoxStanding
 			// Make the method HandleTimerElapsed() run when the timer fires.
 			this.m_objTimer.Elapsed += new System.Timers.ElapsedEventHandler(this.HandleTimerElapsed);
 			// 
-			// Service1
+			// TheService
 			// 
 			this.ServiceName = "LastBoxStanding";
 			((System.ComponentModel.ISupportInitialize) (this.m_objTimer)).EndInit();
